@@ -5,10 +5,10 @@ using System.Security.Cryptography;
 
 static class OnlinePayload
 {
-    const int Total = 94949158;
+    static readonly int Total = int.Parse(Environment.GetEnvironmentVariable("SETUP_PAYLOAD_SIZE") ?? "94949158");
     const int ChunkSize = 16777216;
-    const string Expected = "730D62BBC80575AA351816D5D1CFB98644A4FFD222C21AAFBB60CACFDCC04E8F";
-    const string BaseUrl = "https://downloads.example/launcher-v1/";
+    static readonly string Expected = Environment.GetEnvironmentVariable("SETUP_PAYLOAD_SHA256") ?? "730D62BBC80575AA351816D5D1CFB98644A4FFD222C21AAFBB60CACFDCC04E8F";
+    static readonly string BaseUrl = Environment.GetEnvironmentVariable("SETUP_PAYLOAD_URL") ?? "https://downloads.example/launcher-v1/";
 
     internal static Stream Open(Action<int, int, string> report)
     {

@@ -180,7 +180,7 @@ public static class Setup
     {
         // The shortcut is created through late-bound COM on WScript.Shell, so no interop assembly
         // is referenced.
-        Type type = Type.GetTypeFromProgID("WScript.Shell"); object shell = Activator.CreateInstance(type); object link = type.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { file }); Type linkType = link.GetType();
+        object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell"); Type type = shell.GetType(); object link = type.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { file }); Type linkType = link.GetType();
         linkType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { target }); linkType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { directory }); linkType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { Path.Combine(directory, "logo.ico") }); linkType.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -31,7 +32,7 @@ public class WindowTests : IDisposable
         using (PayloadServer server = new PayloadServer(PayloadServer.Package(new[] { "combat-launcher.exe", "Uninstall.exe", "logo.ico" }.ToDictionary(name => name, Encoding.UTF8.GetBytes))))
         {
             // OnlinePayload reads these once, when the window's install first reaches it.
-            foreach (var setting in server.Settings()) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
+            foreach (KeyValuePair<string, string> setting in server.Settings()) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
             int exit = -1;
             Thread ui = new Thread(() => exit = Setup.Main(new string[0])) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA); ui.Start();

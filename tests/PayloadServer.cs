@@ -32,8 +32,9 @@ sealed class PayloadServer : IDisposable
     void Answer(HttpListenerContext context)
     {
         int chunk = int.Parse(Path.GetFileNameWithoutExtension(context.Request.Url.AbsolutePath));
-        lock (Requests) Requests[chunk] = Requests.TryGetValue(chunk, out int count) ? count + 1 : 1;
-        byte[] piece = Alter(chunk, Requests[chunk], archive.Skip(chunk * ChunkSize).Take(ChunkSize).ToArray());
+        int attempt;
+        lock (Requests) Requests[chunk] = attempt = Requests.TryGetValue(chunk, out int count) ? count + 1 : 1;
+        byte[] piece = Alter(chunk, attempt, archive.Skip(chunk * ChunkSize).Take(ChunkSize).ToArray());
         context.Response.ContentLength64 = piece.Length;
         context.Response.OutputStream.Write(piece, 0, piece.Length);
         context.Response.Close();
